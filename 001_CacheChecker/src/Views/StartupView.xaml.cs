@@ -1,0 +1,9 @@
+namespace CacheChecker.Views;
+
+public partial class StartupView : System.Windows.Controls.UserControl
+{
+    /// <summary>
+    /// Only loads the markup; this view has no behaviour of its own.
+    /// </summary>
+    public StartupView() => InitializeComponent();
+}

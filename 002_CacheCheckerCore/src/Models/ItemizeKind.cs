@@ -1,0 +1,7 @@
+namespace CacheChecker.Core.Models;
+
+public enum ItemizeKind
+{
+    Playwright,
+    Split
+}
