@@ -116,12 +116,12 @@ public sealed class CacheItemViewModel : ObservableObject
     /// per-row checkboxes there would quietly promise an individual clean that
     /// does not exist.
     /// </summary>
-    public bool IsCollapsible => Entry.Itemize == ItemizeKind.ChildDirectories && HasSubItems;
+    public bool IsCollapsible => Entry.Itemize == ItemizeKind.Split && HasSubItems;
 
     /// <summary>
     /// Non-collapsible breakdowns always show. Per-folder ones show only while expanded.
     /// </summary>
-    public bool ShowSubItems => HasSubItems && (Entry.Itemize != ItemizeKind.ChildDirectories || _isExpanded);
+    public bool ShowSubItems => HasSubItems && (Entry.Itemize != ItemizeKind.Split || _isExpanded);
 
     public ICommand ToggleExpandCommand { get; }
 

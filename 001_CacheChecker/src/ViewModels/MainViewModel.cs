@@ -469,7 +469,7 @@ public sealed class MainViewModel : ObservableObject
                 // never reported as denied.
                 r = new ScanResult(c.Sum(l => l.Bytes), 0, false);
             }
-            else if (p.Count > 0 && entry.Itemize is ItemizeKind.SplitByKind)
+            else if (p.Count > 0 && entry.Itemize is ItemizeKind.Split)
             {
                 // The folders are one cache to the scanner, but the user asked
                 // to see them apart — so they are scanned apart and added up.

@@ -102,7 +102,7 @@ public sealed class StartupViewModel : ObservableObject
 
     /// <summary>Items whose program can't be found where they point.</summary>
     public int MissingCount => _all.Count(
-        i => !i.Item.ProgramFound && i.Item.Source != StartupSource.Task);
+        i => !i.Item.ProgramFound && i.Item.Source != StartupSource.StoreTask);
 
     public int FoundCount => _all.Count;
     /// <summary>
@@ -164,9 +164,9 @@ public sealed class StartupViewModel : ObservableObject
             // The order of these calls is the order the groups are shown in. Groups with no rows
             // are left out.
             AddGroup("Your account", i =>
-                i.Item.Scope == StartupScope.User && i.Item.Source != StartupSource.Task);
-            AddGroup("All users", i => i.Item.Scope == StartupScope.Machine);
-            AddGroup("Store apps", i => i.Item.Source == StartupSource.Task);
+                i.Item.Scope == StartupScope.User && i.Item.Source != StartupSource.StoreTask);
+            AddGroup("All users", i => i.Item.Scope == StartupScope.AllUsers);
+            AddGroup("Store apps", i => i.Item.Source == StartupSource.StoreTask);
 
             StatusText = "Read just now · " + _elevationText;
         }

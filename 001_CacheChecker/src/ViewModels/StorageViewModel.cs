@@ -283,11 +283,11 @@ public sealed class StorageViewModel : ObservableObject
                 Brush color, tint, ink;
                 // Loose files take grey and don't advance the folder counter, so folder colours
                 // follow their rank.
-                if (child.Kind == StorageKind.FilesInFolder)
+                if (child.Kind == StorageKind.LooseFiles)
                     (color, tint, ink) = (EverythingElseBrush, Tinted("#7C7C82", 56), Frozen("#3A3A3F"));
                 else
                     (color, tint, ink) = RankLook(folders++);
-                var sub = child.Kind == StorageKind.FilesInFolder ? "Files directly in this folder"
+                var sub = child.Kind == StorageKind.LooseFiles ? "Files directly in this folder"
                     : !child.Readable ? "Windows doesn't let this account read it"
                     : Describe(child, total);
                 Rows.Add(Row(child.Name, sub, child.Size, child, color, tint, ink));
@@ -355,7 +355,7 @@ public sealed class StorageViewModel : ObservableObject
     {
         var service = new CacheService();
         var owners = CatalogLoader.LoadBuiltIn().Entries
-            .Where(e => e.Strategy != CleanStrategy.Unsupported)
+            .Where(e => e.Strategy != CleanStrategy.Manual)
             .SelectMany(e => service.Resolve(e).Select(p => (Path: p, e.Name)))
             .ToList();
         return new StorageLabels(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), owners);

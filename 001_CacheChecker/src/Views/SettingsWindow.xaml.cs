@@ -35,7 +35,7 @@ public partial class SettingsWindow : Window
         // passed in.
         Result = current;
         PermanentOption.IsChecked = current.DeleteMode == DeleteMode.Permanent;
-        RecycleOption.IsChecked = current.DeleteMode == DeleteMode.Recycle;
+        RecycleOption.IsChecked = current.DeleteMode == DeleteMode.RecycleBin;
         (_ages.FirstOrDefault(a => a.Hours == current.TempMinAgeHours) ?? _ages[2]).IsChecked = true;
         AgeOptions.ItemsSource = _ages;
         VersionText.Text = "FeatherClean " + AboutWindow.Version;
@@ -57,7 +57,7 @@ public partial class SettingsWindow : Window
         // hours is used.
         Result = new CacheChecker.Core.Services.AppSettings
         {
-            DeleteMode = RecycleOption.IsChecked == true ? DeleteMode.Recycle : DeleteMode.Permanent,
+            DeleteMode = RecycleOption.IsChecked == true ? DeleteMode.RecycleBin : DeleteMode.Permanent,
             TempMinAgeHours = _ages.FirstOrDefault(a => a.IsChecked)?.Hours ?? 24,
         };
         // Setting DialogResult closes the modal dialog and makes ShowDialog return true.

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CacheChecker.Core.Models;
 
 namespace CacheChecker.Core.Services;
 

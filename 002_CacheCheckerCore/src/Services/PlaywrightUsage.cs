@@ -1,3 +1,5 @@
+using CacheChecker.Core.Models;
+
 namespace CacheChecker.Core.Services;
 
 /// <summary>
