@@ -111,9 +111,8 @@ public static class SafetyGuard
             try { rootPath = Normalize(measureRoot); }
             catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException) { continue; }
             if ((Path.GetPathRoot(rootPath) ?? "").Length >= rootPath.Length) continue; // a bare drive root is never a measure root
-            if (!Current.Value.Exact.Contains(rootPath)
-                && (full.Equals(rootPath, StringComparison.OrdinalIgnoreCase)
-                || full.StartsWith(rootPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
+            if (full.Equals(rootPath, StringComparison.OrdinalIgnoreCase)
+                || full.StartsWith(rootPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return true;
         }
         return false;

@@ -1,0 +1,19 @@
+using CacheChecker.Core.Services;
+
+namespace CacheChecker.Core.Tests;
+
+public sealed class CommandRunnerTests
+{
+    [Fact]
+    public void Run_returns_the_exit_code_with_stdout_then_stderr() =>
+        Assert.Equal((3, "hi\nerr"),
+            CommandRunner.Run("/bin/sh", "-c \"echo err >&2; echo hi; exit 3\"", CancellationToken.None));
+
+    [Fact]
+    public void Run_stops_the_command_when_cancelled()
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+
+        Assert.ThrowsAny<OperationCanceledException>(() => CommandRunner.Run("/bin/sh", "-c \"sleep 30\"", cts.Token));
+    }
+}
