@@ -5,12 +5,12 @@ namespace CacheChecker.Core.Tests;
 public sealed class CommandRunnerTests
 {
     [Fact]
-    public void Run_returns_the_exit_code_with_stdout_then_stderr() =>
+    public void RunReturnsTheExitCodeWithStdoutThenStderr() =>
         Assert.Equal((3, "hi\nerr"),
             CommandRunner.Run("/bin/sh", "-c \"echo err >&2; echo hi; exit 3\"", CancellationToken.None));
 
     [Fact]
-    public void Run_stops_the_command_when_cancelled()
+    public void RunStopsTheCommandWhenCancelled()
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
 

@@ -10,7 +10,7 @@ public sealed class MemoryTests
     [InlineData(9004, MemoryPressureLevel.Busy)]
     [InlineData(9006, MemoryPressureLevel.Critical)]
     [InlineData(12000, MemoryPressureLevel.Critical)]
-    public void From_classifies_the_rounded_percentage_and_keeps_the_fill_unrounded(long inUse, MemoryPressureLevel level)
+    public void FromClassifiesTheRoundedPercentageAndKeepsTheFillUnrounded(long inUse, MemoryPressureLevel level)
     {
         var pressure = MemoryPressure.From(new MemorySnapshot(10000, 10000 - inUse, 0, 0, 0));
 
@@ -19,11 +19,11 @@ public sealed class MemoryTests
     }
 
     [Fact]
-    public void From_reads_a_zero_total_as_nothing_in_use() =>
+    public void FromReadsAZeroTotalAsNothingInUse() =>
         Assert.Equal(new MemoryPressure(MemoryPressureLevel.Normal, 0), MemoryPressure.From(new MemorySnapshot(0, 0, 0, 0, 0)));
 
     [Fact]
-    public void Group_rolls_processes_up_by_name_largest_first_and_keeps_count_rows() =>
+    public void GroupRollsProcessesUpByNameLargestFirstAndKeepsCountRows() =>
         Assert.Equal(
             [new AppMemory("chrome", 150, 2), new AppMemory("code", 120, 1)],
             AppMemory.Group([("chrome", 100), ("code", 120), ("Chrome", 50), ("tiny", 10)], 2));

@@ -26,7 +26,7 @@ public sealed class PathResolverTests : IDisposable
     private static string T(params string[] parts) => Path.Combine(parts);
 
     [Fact]
-    public void Resolve_expands_braces_variables_and_wildcards_and_applies_exclusions()
+    public void ResolveExpandsBracesVariablesAndWildcardsAndAppliesExclusions()
     {
         Dir("x/app1");
         Dir("x/app2");
@@ -47,7 +47,7 @@ public sealed class PathResolverTests : IDisposable
     [InlineData("CUSTOM", true)]
     [InlineData("REL", false)]
     [InlineData("UNSET", false)]
-    public void Resolve_roots_templates_at_a_fully_qualified_override(string variable, bool overridden)
+    public void ResolveRootsTemplatesAtAFullyQualifiedOverride(string variable, bool overridden)
     {
         Dir("custom/tx-1");
         Dir("custom/other");
@@ -64,7 +64,7 @@ public sealed class PathResolverTests : IDisposable
     [Theory]
     [InlineData("*", true, true, "Tool2024.9")]
     [InlineData("*/cache", false, true, "Plain/cache", "Tool2024.10/cache")]
-    public void Resolve_narrows_versions(string tail, bool keepNewest, bool newestOnly, params string[] expected)
+    public void ResolveNarrowsVersions(string tail, bool keepNewest, bool newestOnly, params string[] expected)
     {
         foreach (var name in new[] { "Tool2024.9", "Tool2024.10", "Plain" })
             Dir(name + "/cache");
@@ -82,7 +82,7 @@ public sealed class PathResolverTests : IDisposable
     [Theory]
     [InlineData("dropbox", "db/cache")]
     [InlineData("other", "nc/cache")]
-    public void Resolve_expands_sync_root_templates_from_the_injected_roots(string provider, string expected)
+    public void ResolveExpandsSyncRootTemplatesFromTheInjectedRoots(string provider, string expected)
     {
         foreach (var dir in new[] { "db/cache", "od/cache", "nc/cache" })
             Dir(dir);

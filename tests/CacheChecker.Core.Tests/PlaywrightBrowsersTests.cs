@@ -21,7 +21,7 @@ public sealed class PlaywrightBrowsersTests : IDisposable
     /// compared, not the name it shows.
     /// </summary>
     [Fact]
-    public void Usage_matches_installed_browsers_to_the_projects_that_declare_them()
+    public void UsageMatchesInstalledBrowsersToTheProjectsThatDeclareThem()
     {
         string[] paths = [R("pw/chromium_headless_shell-1155"), R("pw/firefox-1400"), R("pw/webkit-2000")];
         foreach (var path in paths)

@@ -27,7 +27,7 @@ public sealed class SafetyGuardTests
     [InlineData("~/.claude/downloads/x", "")]
     [InlineData("tmp/cc/.dropbox.cache/x", "Dropbox manages its own cache")]
     [InlineData("tmp/cc/disk.vhdx", "virtual disk images are never deleted")]
-    public void IsAllowed_refuses_protected_paths_with_a_reason(string path, string expected)
+    public void IsAllowedRefusesProtectedPathsWithAReason(string path, string expected)
     {
         var allowed = SafetyGuard.IsAllowed(P(path), out var reason);
 
@@ -40,6 +40,6 @@ public sealed class SafetyGuardTests
     [InlineData("~/AppData", "~", false)]
     [InlineData("tmp/cc/disk.vhdx", "~", false)]
     [InlineData("root/cc", "root", false)]
-    public void IsAllowedToMeasure_opens_refused_paths_only_inside_a_measure_root(string path, string root, bool expected) =>
+    public void IsAllowedToMeasureOpensRefusedPathsOnlyInsideAMeasureRoot(string path, string root, bool expected) =>
         Assert.Equal(expected, SafetyGuard.IsAllowedToMeasure(P(path), [P(root)]));
 }

@@ -13,7 +13,7 @@ public sealed class SettingsStoreTests : IDisposable
     [InlineData(null)]
     [InlineData("{ not json")]
     [InlineData("null")]
-    public void Load_gives_defaults_for_a_missing_or_malformed_file(string? content)
+    public void LoadGivesDefaultsForAMissingOrMalformedFile(string? content)
     {
         var path = Path.Combine(_root, "settings.json");
         if (content is not null)
@@ -25,7 +25,7 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void Save_creates_the_folder_and_Load_reads_the_values_back()
+    public void SaveCreatesTheFolderAndLoadReadsTheValuesBack()
     {
         var store = new SettingsStore(Path.Combine(_root, "CacheChecker", "settings.json"));
 

@@ -12,7 +12,7 @@ public class StartupReaderTests
     [InlineData("C:\\Apps\\app.exe --with C:\\Other\\tool.exe", "C:\\Apps\\app.exe")]
     [InlineData("C:\\Tools\\run.cmd /quiet", "C:\\Tools\\run.cmd")]
     [InlineData("%CC_STARTUP_TEST%\\app.exe -x", "C:\\My Apps\\app.exe")]
-    public void ProgramOf_takes_the_program_from_the_command_line(string command, string expected)
+    public void ProgramOfTakesTheProgramFromTheCommandLine(string command, string expected)
     {
         Environment.SetEnvironmentVariable("CC_STARTUP_TEST", "C:\\My Apps");
         try
@@ -32,6 +32,6 @@ public class StartupReaderTests
     [InlineData(new byte[] { 3, 0, 0, 0, 1, 2 }, StartupState.Off)]
     [InlineData(new byte[] { 7 }, StartupState.Off)]
     [InlineData(new byte[0], StartupState.Unknown)]
-    public void StateOf_reads_the_flag_bytes(byte[]? flag, StartupState expected) =>
+    public void StateOfReadsTheFlagBytes(byte[]? flag, StartupState expected) =>
         Assert.Equal(expected, StartupReader.StateOf(flag));
 }

@@ -17,7 +17,7 @@ public class StorageLabelsTests
     ]);
 
     [Fact]
-    public void CacheFor_NamesTheFolder_IgnoringCaseAndTrailingSeparator()
+    public void CacheForNamesTheFolderIgnoringCaseAndTrailingSeparator()
     {
         Assert.Equal("npm, Node", Labels.CacheFor(Npm.ToLowerInvariant() + Path.DirectorySeparatorChar));
         Assert.Null(Labels.CacheFor(Path.Combine(Profile, "AppData")));
@@ -25,7 +25,7 @@ public class StorageLabelsTests
     }
 
     [Fact]
-    public void NoteFor_NotesAFolderAboveCaches()
+    public void NoteForNotesAFolderAboveCaches()
     {
         Assert.Equal("Holds caches: npm, Node, pip", Labels.NoteFor(Path.Combine(Profile, "AppData")));
         Assert.Equal("Holds caches: pip", Labels.NoteFor(Path.Combine(Profile, "AppData", "pip")));
@@ -33,7 +33,7 @@ public class StorageLabelsTests
     }
 
     [Fact]
-    public void NoteFor_LeavesTheProfileAndAboveAlone()
+    public void NoteForLeavesTheProfileAndAboveAlone()
     {
         Assert.Null(Labels.NoteFor(Profile));
         Assert.Null(Labels.NoteFor(Path.Combine(Root, "Users")));

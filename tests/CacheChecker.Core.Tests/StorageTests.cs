@@ -12,7 +12,7 @@ public sealed class StorageTests : IDisposable
     private string R(string relative) => Path.Combine([_root, .. relative.Split('/')]);
 
     [Fact]
-    public void For_lists_profile_folders_cloud_roots_other_users_and_parks_program_files_as_apps()
+    public void ForListsProfileFoldersCloudRootsOtherUsersAndParksProgramFilesAsApps()
     {
         foreach (var dir in new[] { "Users/me/AppData", "Users/me/Documents/Sync", "Users/me/Dropbox", "Users/other",
                      "Program Files", "Program Files (x86)", "Windows", "Data", "$Recycle.Bin" })
@@ -37,7 +37,7 @@ public sealed class StorageTests : IDisposable
     [Theory]
     [InlineData(1000, 0, 500)]
     [InlineData(520, 30, 0)]
-    public void Build_gives_eight_folders_a_tail_windows_page_file_and_clamped_other(long used, long pageFile, long other)
+    public void BuildGivesEightFoldersATailWindowsPageFileAndClampedOther(long used, long pageFile, long other)
     {
         // Nine folders of 10..90 bytes, plus an empty readable one that is left out.
         List<StorageFolder> folders = [.. Enumerable.Range(0, 10)

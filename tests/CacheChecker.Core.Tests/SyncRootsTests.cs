@@ -5,7 +5,7 @@ namespace CacheChecker.Core.Tests;
 public sealed class SyncRootsTests
 {
     [Fact]
-    public void Parse_keeps_this_users_roots_and_merges_accounts_of_one_folder()
+    public void ParseKeepsThisUsersRootsAndMergesAccountsOfOneFolder()
     {
         const string me = "S-1-5-21-1";
         (string, IReadOnlyDictionary<string, string>) Entry(string key, string sid, string path) =>

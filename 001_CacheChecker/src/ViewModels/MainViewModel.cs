@@ -581,6 +581,8 @@ public sealed class MainViewModel : ObservableObject
             TempMinAgeHours = Settings.TempMinAgeHours,
         };
 
+        // Read before the work starts: while busy no line is selectable, so CleanPaths would be empty.
+        var cleanPaths = targets.Select(t => t.CleanPaths).ToList();
         using CancellationTokenSource cts = StartWork();
         long skipped = 0;
         var errors = new List<string>();
@@ -592,7 +594,7 @@ public sealed class MainViewModel : ObservableObject
                 CacheItemViewModel item = targets[i];
                 StatusText = $"Cleaning {item.Name}… ({i + 1} of {targets.Count})";
                 item.State = ItemState.Cleaning;
-                var paths = item.CleanPaths;
+                var paths = cleanPaths[i];
                 var result = await Task.Run(() => _service.Clean(item.Entry, paths, runSettings, IsElevated, cts.Token), cts.Token);
                 skipped += result.Skipped;
                 errors.AddRange(result.Errors);

@@ -101,6 +101,9 @@ public static class StartupReader
         string name, string command, string flagKey, string flagName)
     {
         var program = ProgramOf(command);
+        // A bare name such as "ctfmon.exe" runs from PATH, where System32 is.
+        if (!Path.IsPathRooted(program))
+            program = CommandRunner.FindOnPath(program) ?? program;
         var found = File.Exists(program);
         var info = found ? FileVersionInfo.GetVersionInfo(program) : null;
         using var flags = (scope == StartupScope.User ? roots.User : roots.Machine).OpenSubKey(Approved + flagKey);
