@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using CacheChecker.Core.Models;
 
 namespace CacheChecker.Core.Services;
@@ -8,17 +7,12 @@ namespace CacheChecker.Core.Services;
 public static class CatalogLoader
 {
     /// <summary>
-    /// The same options as the settings file: property names in any case, enums by name.
+    /// The built-in catalog.json, its groups in display order, read with the settings file's
+    /// options: property names in any case, enums by name.
     /// </summary>
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
-    {
-        Converters = { new JsonStringEnumConverter() },
-    };
-
-    /// <summary>The built-in catalog.json, its groups in display order.</summary>
     public static CatalogFile LoadBuiltIn()
     {
         using var stream = typeof(CatalogLoader).Assembly.GetManifestResourceStream("catalog.json")!;
-        return JsonSerializer.Deserialize<CatalogFile>(stream, Options)!;
+        return JsonSerializer.Deserialize<CatalogFile>(stream, SettingsStore.Options)!;
     }
 }

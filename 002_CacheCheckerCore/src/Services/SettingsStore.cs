@@ -36,7 +36,7 @@ public sealed class SettingsStore(string path)
     /// The web defaults read property names case-insensitively and write them in camelCase. Enums
     /// are stored by name, not number.
     /// </summary>
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
+    internal static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = true,
         Converters = { new JsonStringEnumConverter() },
