@@ -188,6 +188,7 @@ public sealed class CacheService
         }
         foreach (var item in items)
         {
+            ct.ThrowIfCancellationRequested();
             if (item is DirectoryInfo sub)
             {
                 if (sub.Attributes.HasFlag(FileAttributes.ReparsePoint))
