@@ -39,7 +39,7 @@ public sealed class SafetyGuardTests
     [InlineData("~/.ssh/keys", "~", true)]
     [InlineData("~/AppData", "~", false)]
     [InlineData("tmp/cc/disk.vhdx", "~", false)]
-    [InlineData("root/cc", "root", false)]
+    [InlineData("root/cc", "root", true)]
     public void IsAllowedToMeasureOpensRefusedPathsOnlyInsideAMeasureRoot(string path, string root, bool expected) =>
         Assert.Equal(expected, SafetyGuard.IsAllowedToMeasure(P(path), [P(root)]));
 }

@@ -606,10 +606,10 @@ public sealed class MainViewModel : ObservableObject
         catch (OperationCanceledException)
         {
             errors.Add("Cleaning was cancelled.");
-            foreach (CacheItemViewModel item in targets.Where(t => t.State == ItemState.Cleaning))
+            foreach (CacheItemViewModel item in targets.Where(t => t.State is ItemState.Cleaning or ItemState.Scanning))
             {
-                // Only the item that was interrupted goes back to Ready. Items already cleaned
-                // keep the state their rescan gave them.
+                // Only the item that was interrupted, while cleaning or in its rescan, goes back to
+                // Ready. Items already cleaned keep the state their rescan gave them.
                 item.State = ItemState.Ready;
             }
         }

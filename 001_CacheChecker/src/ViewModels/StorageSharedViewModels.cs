@@ -116,5 +116,5 @@ public sealed class StorageRowViewModel : ObservableObject
     /// The path is quoted so that a path with spaces reaches Explorer as one argument.
     /// </summary>
     private void Show() => Process.Start(
-        new ProcessStartInfo("explorer.exe", "\"" + Folder!.Path + "\"") { UseShellExecute = true });
+        new ProcessStartInfo("explorer.exe", "\"" + Folder!.Path + "\"") { UseShellExecute = true })?.Dispose();
 }

@@ -227,6 +227,10 @@ public sealed class StorageViewModel : ObservableObject
             // Cancelling keeps any earlier result on screen.
             StatusText = _result is not null ? "Measured earlier · " + _elevationText : "Not measured yet";
         }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            StatusText = "Couldn't measure the disk";
+        }
         finally
         {
             // This is cleared before Rebuild so the properties it raises read the finished state.

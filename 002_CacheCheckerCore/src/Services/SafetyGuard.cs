@@ -110,9 +110,10 @@ public static class SafetyGuard
             string rootPath;
             try { rootPath = Normalize(measureRoot); }
             catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException) { continue; }
-            if ((Path.GetPathRoot(rootPath) ?? "").Length >= rootPath.Length) continue; // a bare drive root is never a measure root
+            // A bare drive root keeps its own separator, so none is appended to it.
+            var prefix = (Path.GetPathRoot(rootPath) ?? "").Length >= rootPath.Length ? rootPath : rootPath + Path.DirectorySeparatorChar;
             if (full.Equals(rootPath, StringComparison.OrdinalIgnoreCase)
-                || full.StartsWith(rootPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                || full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 return true;
         }
         return false;
