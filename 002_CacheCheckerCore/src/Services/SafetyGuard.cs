@@ -110,21 +110,19 @@ public static class SafetyGuard
             string rootPath;
             try { rootPath = Normalize(measureRoot); }
             catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException) { continue; }
-            // A bare drive root keeps its own separator, so none is appended to it.
-            var prefix = (Path.GetPathRoot(rootPath) ?? "").Length >= rootPath.Length ? rootPath : rootPath + Path.DirectorySeparatorChar;
-            if (full.Equals(rootPath, StringComparison.OrdinalIgnoreCase)
-                || full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            if (IsSameOrInside(full, rootPath))
                 return true;
         }
         return false;
     }
 
     /// <summary>
-    /// The appended separator keeps "C:\foo" from matching "C:\foobar".
+    /// The appended separator keeps "C:\foo" from matching "C:\foobar". A drive root, the only
+    /// normalized path that still ends in a separator, gets none appended.
     /// </summary>
     private static bool IsSameOrInside(string full, string folder) =>
         full.Equals(folder, StringComparison.OrdinalIgnoreCase)
-        || full.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        || full.StartsWith(Path.EndsInDirectorySeparator(folder) ? folder : folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Trailing separators are trimmed so "C:\x\" and "C:\x" compare equal in set lookups and
