@@ -47,9 +47,9 @@ public sealed partial class PathResolver(
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var found = new List<string>();
         foreach (var template in source)
-            foreach (var containerized in ExpandBraces(template).SelectMany(ExpandSyncRoots))
+            foreach (var variant in ExpandBraces(template).SelectMany(ExpandSyncRoots))
             {
-                var expanded = ExpandEnvironment(containerized);
+                var expanded = ExpandEnvironment(variant);
                 // Only this expansion is skipped; other brace alternatives of the same template
                 // still resolve.
                 if (expanded is null) continue; // unset variable: definition doesn't apply
@@ -161,18 +161,18 @@ public sealed partial class PathResolver(
     /// four digits long), or null for any other shape.</summary>
     private static (string name, Version version)? ParseVersioned(string name)
     {
-        var digits = 0;
-        while (digits < name.Length && char.IsAsciiLetter(name[digits])) digits++;
-        var numeric = name[digits..];
+        var letters = 0;
+        while (letters < name.Length && char.IsAsciiLetter(name[letters])) letters++;
+        var numeric = name[letters..];
         var parts = numeric.Split('.');
         // "Go1.21" fails on its two-digit first part and "2024.1" fails for lack of leading
         // letters.
-        if (digits == 0 || parts.Length is < 2 or > 4
+        if (letters == 0 || parts.Length is < 2 or > 4
             || parts[0].Length != 4
             || parts.All(p => p.Length > 0 && p.All(char.IsAsciiDigit)) is false)
             return null;
         // Leading zeros vanish in parsing, so 2024.01 and 2024.1 compare as equal versions.
-        return Version.TryParse(numeric, out var v) ? (name[..digits], v) : null;
+        return Version.TryParse(numeric, out var v) ? (name[..letters], v) : null;
     }
 
     private static bool IsExcluded(CacheEntry entry, string path)

@@ -458,8 +458,8 @@ public sealed class MainViewModel : ObservableObject
         // caller's thread.
         var (available, paths, result, running, children) = await Task.Run(() =>
         {
-            bool by = _service.IsAvailable(entry);
-            var p = by ? _service.Resolve(entry) : [];
+            bool isAvailable = _service.IsAvailable(entry);
+            var p = isAvailable ? _service.Resolve(entry) : [];
             IReadOnlyList<SubLine>? c = null;
             ScanResult r;
             if (p.Count > 0 && entry.Itemize is ItemizeKind.Playwright)
@@ -483,7 +483,7 @@ public sealed class MainViewModel : ObservableObject
             }
             // Running apps are only looked up for caches that have paths.
             var blockers = p.Count > 0 ? ProcessDetector.Running(entry.CloseProcesses, processes) : [];
-            return (by, p, r, blockers, c);
+            return (isAvailable, p, r, blockers, c);
         }, ct);
         item.Apply(available, paths, result, running, IsElevated, children);
     }
@@ -525,8 +525,8 @@ public sealed class MainViewModel : ObservableObject
                     string label = folders.Count == 1 ? Format.ShortPath(folders[0]) : $"{folders.Count} folders";
                     return new SubLine(folders, k.Key, label, folders.Sum(p => sizes[p]));
                 }).ToList();
-                string label2 = kinds.Count == 1 ? kinds[0].Label : $"{kinds.Count} kinds of cache";
-                return new SubLine(app.Paths, app.App, label2, kinds.Sum(k => k.Bytes), kinds.Count > 1 ? kinds : null);
+                string detail = kinds.Count == 1 ? kinds[0].Label : $"{kinds.Count} kinds of cache";
+                return new SubLine(app.Paths, app.App, detail, kinds.Sum(k => k.Bytes), kinds.Count > 1 ? kinds : null);
             }).ToList();
         return apps.Count > 1 ? apps : null;
     }
