@@ -103,7 +103,7 @@ public sealed class StorageWalker
         // Loose files get their own child only beside subfolders, so children sum to the size.
         // Example: 10 MB of files plus 30 MB in subfolders gives 40.
         if (files > 0 && children.Count > 0)
-            children.Add(new StorageFolder("Files in this folder", null, StorageKind.LooseFiles, files, true, [], isCloud));
+            children.Add(new StorageFolder(StorageFolder.LooseFilesName, null, StorageKind.LooseFiles, files, true, [], isCloud));
 
         long size = children.Count > 0 ? children.Sum(c => c.Size) : files;
         return new StorageFolder(name, path, StorageKind.Folder, size, true,

@@ -104,7 +104,7 @@ public sealed class MainViewModel : ObservableObject
 
     /// <summary>The caches laid out as cards — groups without bytes inside stay away,
     /// and the filter updates live so a category appears the moment a cache has some.</summary>
-    public System.ComponentModel.ICollectionView GroupCards
+    public ICollectionView GroupCards
     {
         get
         {

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using CacheChecker.Core.Models;
 using CacheChecker.Core.Services;
-using CacheChecker.ViewModels;
 namespace CacheChecker.ViewModels;
  
 /// <summary>
@@ -288,7 +287,7 @@ public sealed class StorageViewModel : ObservableObject
                 // Loose files take grey and don't advance the folder counter, so folder colours
                 // follow their rank.
                 if (child.Kind == StorageKind.LooseFiles)
-                    (color, tint, ink) = (EverythingElseBrush, Tinted("#7C7C82", 56), Frozen("#3A3A3F"));
+                    (color, tint, ink) = EverythingElseStyle;
                 else
                     (color, tint, ink) = RankLook(folders++);
                 var sub = child.Kind == StorageKind.LooseFiles ? "Files directly in this folder"
@@ -460,7 +459,7 @@ public sealed class StorageViewModel : ObservableObject
     {
         // The gradient runs 4.5 px on each axis and repeats. The two stops at .4 make a hard edge,
         // giving 40% dark and 60% light stripes that repeat every 6.4 px across the diagonal.
-        var tile = new System.Windows.Media.LinearGradientBrush
+        var tile = new LinearGradientBrush
         {
             MappingMode = BrushMappingMode.Absolute,
             StartPoint = new Point(0, 0),

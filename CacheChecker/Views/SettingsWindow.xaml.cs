@@ -28,7 +28,7 @@ public partial class SettingsWindow : Window
         new(0, "No limit"), new(1, "1 hour"), new(24, "1 day"), new(72, "3 days"), new(168, "7 days"),
     ];
 
-    public SettingsWindow(CacheChecker.Core.Services.AppSettings current)
+    public SettingsWindow(AppSettings current)
     {
         InitializeComponent();
         // Starts as the incoming settings, so a dialog closed without saving hands back what was
@@ -49,13 +49,13 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>Holds the chosen settings once the dialog is accepted.</summary>
-    public CacheChecker.Core.Services.AppSettings Result { get; private set; }
+    public AppSettings Result { get; private set; }
 
     private void OnSave(object sender, RoutedEventArgs e)
     {
         // Builds a new object and leaves the one passed in unchanged. If no age is checked, 24
         // hours is used.
-        Result = new CacheChecker.Core.Services.AppSettings
+        Result = new AppSettings
         {
             DeleteMode = RecycleOption.IsChecked == true ? DeleteMode.RecycleBin : DeleteMode.Permanent,
             TempMinAgeHours = _ages.FirstOrDefault(a => a.IsChecked)?.Hours ?? 24,
