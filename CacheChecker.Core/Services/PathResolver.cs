@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using System.IO.Enumeration;
 using System.Text.RegularExpressions;
 using CacheChecker.Core.Models;

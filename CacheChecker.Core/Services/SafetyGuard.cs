@@ -1,5 +1,3 @@
-using CacheChecker.Core.Models;
-
 namespace CacheChecker.Core.Services;
 
 /// <summary>

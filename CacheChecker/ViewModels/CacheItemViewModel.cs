@@ -7,7 +7,6 @@ using CacheChecker.Core.Models;
 using Brush = System.Windows.Media.Brush;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
-using MessageBox = System.Windows.MessageBox;
 using SolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace CacheChecker.ViewModels;
